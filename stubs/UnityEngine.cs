@@ -633,7 +633,7 @@ namespace UnityEngine
         public const float Step = 1f / 30f;
         // what the controls drew in the last Repaint: the stand-in's screen
         public static readonly List<(string kind, Rect rect, string text)> Drawn = new();
-        public static float Clock { get; private set; }
+        internal static float Clock { get; private set; }
         internal static readonly List<IEnumerator> routines = new();
         internal static int fields, keyboardField = -1;
         private static readonly HashSet<MonoBehaviour> started = new();

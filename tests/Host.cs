@@ -22,7 +22,8 @@ public sealed class Host
         // le fichier d'une partie précédente
         File.WriteAllText(Path.Combine(Paths.ConfigPath, "SpawnPanel.json"),
             "{ \"EnemyGlobalPct\": { \"Rampant\": 150 }, \"Disabled\": [ \"Mine|*\" ] }");
-        (Vesta, Orcus) = DemoWorld.Build() is var levels ? (levels[0], levels[1]) : default;
+        SelectableLevel[] levels = DemoWorld.Build();
+        (Vesta, Orcus) = (levels[0], levels[1]);
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         Loaded = Plugin.S;
         new GameObject("NetworkManager").AddComponent<GameNetworkManager>();

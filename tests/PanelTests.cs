@@ -16,7 +16,7 @@ public class PanelTests
     private static string FilePath => Path.Combine(Paths.ConfigPath, "SpawnPanel.json");
     private static Settings S => Plugin.S;
 
-    public PanelTests(Host host)
+    public PanelTests()
     {
         Plugin.S = new Settings();
         GameNetworkManager.Instance.isHostingGame = true;
