@@ -152,7 +152,7 @@ namespace UnityEngine
         }
     }
 
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -586,7 +586,7 @@ namespace UnityEngine
         public static float unscaledDeltaTime => EngineLoop.Step;
     }
 
-    public enum CursorLockMode { None, Locked }
+    public enum CursorLockMode { None }
 
     public static class Cursor
     {
