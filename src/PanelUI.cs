@@ -455,12 +455,15 @@ namespace SpawnPanel
                     if (on) S.Disabled.Add(key); else S.Disabled.Remove(key);
                 }
                 // A click on the chevron toggles the row: Remove fails only when the key was
-                // absent, and then it is added.
-                if (details != null && Chevron(expanded.Contains(key), false))
+                // absent, and then it is added. The details follow the state read before the
+                // click, so this event lays out the same controls as the layout pass; the toggle
+                // shows from the next one.
+                bool detailsOpen = expanded.Contains(key);
+                if (details != null && Chevron(detailsOpen, false))
                 { if (!expanded.Remove(key)) expanded.Add(key); }
                 else if (details == null) GUILayout.Space(60f);
                 GUILayout.EndHorizontal();
-                if (details != null && expanded.Contains(key))
+                if (details != null && detailsOpen)
                 {
                     GUILayout.BeginHorizontal();
                     GUILayout.Space(150);
