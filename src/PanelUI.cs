@@ -94,7 +94,7 @@ namespace SpawnPanel
             SetOpen(true);
             // The planet shots use the first planet that has at least one enemy in any list, or
             // the global view if there is none.
-            string planet = S.Planets.Keys.FirstOrDefault(p =>
+            string onePlanet = S.Planets.Keys.FirstOrDefault(p =>
                 S.Planets[p].Enemies.Any(l => l.Count > 0)) ?? "*";
             string oneEnemy = S.Enemies.Keys.FirstOrDefault();
             // The first enemy's global row is expanded so the screenshots show its detail
@@ -103,14 +103,14 @@ namespace SpawnPanel
             var shots = new[]
             {
                 (View.Enemies, "*", "monstres_global.png"),
-                (View.Enemies, planet, "monstres_planete.png"),
-                (View.Planets, planet, "planetes.png"),
-                (View.Interiors, planet, "interieurs_planete.png"),
+                (View.Enemies, onePlanet, "monstres_planete.png"),
+                (View.Planets, onePlanet, "planetes.png"),
+                (View.Interiors, onePlanet, "interieurs_planete.png"),
             };
             foreach (var (v, p, file) in shots)
             {
                 view = v;
-                this.planet = p;
+                planet = p;
                 yield return new WaitForSecondsRealtime(1.5f);
                 ScreenCapture.CaptureScreenshot(Path.Combine(dir, file));
                 Plugin.Log.LogInfo("Capture : " + file);
@@ -336,16 +336,16 @@ namespace SpawnPanel
                     int final = Plugin.FinalEnemyWeight(name, planet, e.Value);
                     // An enemy missing from the catalog falls back to power 1 and a max count of
                     // 1.
-                    S.Enemies.TryGetValue(name, out EnemyInfo static_);
+                    S.Enemies.TryGetValue(name, out EnemyInfo enemyInfo);
                     ItemCard(name, EnemyColor(name), key,
                         $"{(total > 0 ? 100f * final / total : 0):0.#} % DE CHANCE  ·  POIDS DU JEU {e.Value}  ·  FINAL {final}",
                         () => IntSetting(S.EnemyWeight, key, S.EnemyWeight.TryGetValue(key, out int cw) ? cw : e.Value, 0, 300, 560),
                         () =>
                         {
                             Labeled("PUISSANCE", () => FloatSetting(S.EnemyPower, key,
-                                Plugin.PlanetOrGlobal(S.EnemyPower, name, planet, static_?.Power ?? 1f), 0f, 10f, 300));
+                                Plugin.PlanetOrGlobal(S.EnemyPower, name, planet, enemyInfo?.Power ?? 1f), 0f, 10f, 300));
                             Labeled("MAX EN MÊME TEMPS", () => IntSetting(S.EnemyMaxCount, key,
-                                Plugin.PlanetOrGlobal(S.EnemyMaxCount, name, planet, static_?.MaxCount ?? 1), 0, 20, 300));
+                                Plugin.PlanetOrGlobal(S.EnemyMaxCount, name, planet, enemyInfo?.MaxCount ?? 1), 0, 20, 300));
                         });
                 }
             }

@@ -172,9 +172,9 @@ namespace SpawnPanel
                 t.PowerLevel = PlanetOrGlobal(S.EnemyPower, t.enemyName, planet, power);
                 t.MaxCount = PlanetOrGlobal(S.EnemyMaxCount, t.enemyName, planet, maxCount);
             }
-            int[] orig3 = OriginalBudget(level);
-            int Budget(int i) => S.PlanetBudget.TryGetValue(planet + "|" + i, out int b) ? b : orig3[i];
-            budgets[level] = orig3;
+            int[] origBudget = OriginalBudget(level);
+            int Budget(int i) => S.PlanetBudget.TryGetValue(planet + "|" + i, out int b) ? b : origBudget[i];
+            budgets[level] = origBudget;
             level.maxEnemyPowerCount = Budget(0);
             level.maxOutsideEnemyPowerCount = Budget(1);
             level.maxDaytimeEnemyPowerCount = Budget(2);
