@@ -167,7 +167,7 @@ namespace SpawnPanel
                 S.Save();
             }
             // The bar is clickable only while at least part of it is on screen.
-            if (slide < 1f &&  GUI.Button(new Rect(left, 20, barW, 50), "PANNEAU DE SPAWNS", Theme.Button))
+            if (slide < 1f && GUI.Button(new Rect(left, 20, barW, 50), "PANNEAU DE SPAWNS", Theme.Button))
                 SetOpen(true);
         }
 
@@ -513,8 +513,7 @@ namespace SpawnPanel
             // Leading digits and spaces are skipped for the initial. Appending the full name and
             // "?" keeps Substring(0, 1) valid when the name is all digits or empty, e.g. "12"
             // gives "1" and "" gives "?".
-            string letter = name.TrimStart("0123456789 ".ToCharArray());
-            letter = (letter + name + "?");
+            string letter = name.TrimStart("0123456789 ".ToCharArray()) + name + "?";
             GUI.Label(disc, letter.Substring(0, 1).ToUpper(), s);
             GUILayout.Space(16);
         }
@@ -615,7 +614,7 @@ namespace SpawnPanel
             // stays in the buffer without resetting the number. The comma becomes a point and
             // parsing is culture-invariant, so "1,5" and "1.5" both give 1.5; the result is
             // rounded, then clamped to min..max.
-            if (typed != text &&  float.TryParse(typed.Replace(',', '.'), NumberStyles.Float,
+            if (typed != text && float.TryParse(typed.Replace(',', '.'), NumberStyles.Float,
                 CultureInfo.InvariantCulture, out float parsed))
                 value = Mathf.Clamp((float)Math.Round(parsed, decimals), min, max);
             GUILayout.EndHorizontal();

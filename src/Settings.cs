@@ -21,10 +21,10 @@ namespace SpawnPanel
         public string Color;
     }
 
+    // tout ce qui vit dans SpawnPanel.json (copié dans SpawnPanel.json.bak s'il est illisible)
     internal class Settings
     {
         public bool ButtonFolded;
-        // tout ce qui vit dans SpawnPanel.json (copié dans SpawnPanel.json.bak s'il est illisible)
         // clé de planète désignant toutes les planètes
         public const string AllPlanets = "*";
 
