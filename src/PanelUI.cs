@@ -35,7 +35,7 @@ namespace SpawnPanel
         /// index would be -1.
         /// </summary>
         private int weather = Array.IndexOf(weathers, "None");
-        private string planet = "*";
+        private string planet = Settings.AllPlanets;
         private bool open;
         private float slide = -1f;
         private EventSystem pausedEvents;
@@ -67,7 +67,7 @@ namespace SpawnPanel
         private bool CanOpen => InGame ? quickMenu.isMenuOpen : AtMainMenu;
         private bool AtMainMenu => mainMenu != null && !mainMenu.isInitScene;
 
-        private string PlanetLabel => planet == "*" ? "TOUTES LES PLANÈTES" : planet.ToUpper();
+        private string PlanetLabel => planet == Settings.AllPlanets ? "TOUTES LES PLANÈTES" : planet.ToUpper();
 
         private void Awake() => Instance = this;
 
@@ -95,14 +95,14 @@ namespace SpawnPanel
             // The planet shots use the first planet that has at least one enemy in any list, or
             // the global view if there is none.
             string onePlanet = S.Planets.Keys.FirstOrDefault(p =>
-                S.Planets[p].Enemies.Any(l => l.Count > 0)) ?? "*";
+                S.Planets[p].Enemies.Any(l => l.Count > 0)) ?? Settings.AllPlanets;
             string oneEnemy = S.Enemies.Keys.FirstOrDefault();
             // The first enemy's global row is expanded so the screenshots show its detail
             // settings.
-            if (oneEnemy != null) expanded.Add(oneEnemy + "|*");
+            if (oneEnemy != null) expanded.Add(oneEnemy + "|" + Settings.AllPlanets);
             var shots = new[]
             {
-                (View.Enemies, "*", "monstres_global.png"),
+                (View.Enemies, Settings.AllPlanets, "monstres_global.png"),
                 (View.Enemies, onePlanet, "monstres_planete.png"),
                 (View.Planets, onePlanet, "planetes.png"),
                 (View.Interiors, onePlanet, "interieurs_planete.png"),
@@ -252,7 +252,7 @@ namespace SpawnPanel
 
             if (view == View.Planets)
                 DrawPlanets();
-            else if (view == View.Enemies && planet == "*")
+            else if (view == View.Enemies && planet == Settings.AllPlanets)
                 DrawEnemiesGlobal();
             else if (view == View.Enemies)
                 DrawEnemiesPlanet();
@@ -266,12 +266,12 @@ namespace SpawnPanel
         private void DrawPlanets()
         {
             // "*" is listed first as the global entry, before the catalog planets.
-            foreach (string p in new[] { "*" }.Concat(S.Planets.Keys))
+            foreach (string p in new[] { Settings.AllPlanets }.Concat(S.Planets.Keys))
                 Card(() =>
                 {
-                    Portrait(p == "*" ? "★" : p, IconColor(p));
+                    Portrait(p == Settings.AllPlanets ? "★" : p, IconColor(p));
                     GUILayout.BeginVertical();
-                    GUILayout.Label(p == "*" ? "TOUTES LES PLANÈTES (GLOBAL)" : p.ToUpper(), Theme.Name);
+                    GUILayout.Label(p == Settings.AllPlanets ? "TOUTES LES PLANÈTES (GLOBAL)" : p.ToUpper(), Theme.Name);
                     if (S.Planets.TryGetValue(p, out PlanetInfo info))
                         GUILayout.Label($"{info.Enemies.Sum(l => l.Count)} MONSTRES POSSIBLES  ·  BUDGET {info.Budget[0]} / {info.Budget[1]} / {info.Budget[2]}", Theme.Small);
                     else
@@ -292,7 +292,7 @@ namespace SpawnPanel
             foreach (var kv in S.Enemies)
             {
                 string name = kv.Key;
-                string shared = name + "|*";
+                string shared = name + "|" + Settings.AllPlanets;
                 ItemCard(name, EnemyColor(name), shared,
                     $"CHANCE GLOBALE {Settings.Pct(S.EnemyGlobalPct, name)} %",
                     () => IntSetting(S.EnemyGlobalPct, name, Settings.Pct(S.EnemyGlobalPct, name), 0, 300, 560),
@@ -362,12 +362,12 @@ namespace SpawnPanel
                 return;
             }
 
-            if (planet == "*")
+            if (planet == Settings.AllPlanets)
             {
                 Hint("% GLOBAL APPLIQUÉ PARTOUT. DÉPLIE (>) POUR LE % PAR MÉTÉO.");
                 foreach (string name in S.Interiors)
                 {
-                    ItemCard(name, IconColor(name), name + "|*",
+                    ItemCard(name, IconColor(name), name + "|" + Settings.AllPlanets,
                         $"CHANCE GLOBALE {Settings.Pct(S.InteriorGlobalPct, name)} %",
                         () => IntSetting(S.InteriorGlobalPct, name, Settings.Pct(S.InteriorGlobalPct, name), 0, 300, 560),
                         () =>
